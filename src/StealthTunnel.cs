@@ -1,16 +1,12 @@
-using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace ValsaZo;
 
@@ -86,7 +82,8 @@ public sealed class StealthTunnel : IDisposable
             // UTF-8, and a byte order mark in front would make it fail to parse.
             StandardInputEncoding = new UTF8Encoding(false),
         };
-        foreach (var a in new[] { "run", "-config", "stdin:" }) info.ArgumentList.Add(a);
+        // Without a file name to read the format from, the engine is told the config is JSON.
+        foreach (var a in new[] { "run", "-config", "stdin:", "-format", "json" }) info.ArgumentList.Add(a);
         Process process;
         // A file that vanished or cannot run is reported the same way as TunnelManager reports it.
         try { process = Process.Start(info) ?? throw new InvalidOperationException(L.ErrEngineStart); }
