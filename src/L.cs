@@ -157,9 +157,9 @@ public static class L
         // skipped at each step, so a blank translation falls through to the next key.
         foreach (var code in new[] { Code, Codes[1], "" })
             if (names.TryGetValue(code, out var name) && name.Length > 0) return name;
-        // This is reached only when none of the three keys holds a non-empty name. An empty
-        // dictionary gives "".
-        return names.Values.FirstOrDefault() ?? "";
+        // This is reached only when none of the three keys holds a non-empty name. The first
+        // non-empty name of another language is used, and with none at all this gives "".
+        return names.Values.FirstOrDefault(name => name.Length > 0) ?? "";
     }
 
     // Rows follow the Codes order.

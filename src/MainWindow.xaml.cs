@@ -304,10 +304,13 @@ public partial class MainWindow : Window
     private async void Choose(Choice choice)
     {
         if (busy) return;
+        // Connected through a country's auto entry, that entry is still the selection, so picking
+        // it again is picking the same row as the connected server's own.
+        var again = active is not null && choice.Key == selectedKey && choice.Key == "auto:" + ChoiceFor(active)!.Country;
         Select(choice.Key); Page(ConnectPageKey);
         // Picking another row while connected reconnects to it. Picking the same row, or any row
         // while disconnected, only selects it.
-        if (active is not null && ChoiceFor(active)!.Key != choice.Key)
+        if (active is not null && !again && ChoiceFor(active)!.Key != choice.Key)
             await Work(async () => { await Disconnect(); await Connect(); });
     }
 
@@ -577,6 +580,9 @@ public partial class MainWindow : Window
                 shown = new TunnelStatus(true, status.Received, status.Sent, status.Handshake);
             }
             else shown = await tunnels.Status(active.Id);
+            // A disconnect may also have begun or ended during the service read. Its stopped
+            // service is then no drop, and its cleared connection must not be read below.
+            if (active is null || busy || closing) return;
             // The tunnel service stopped by itself, so it is treated as a drop rather than an
             // error.
             if (!shown.Running) { active = null; mode = ""; Dropped(L.TunnelServiceEnded); RenderServers(); UpdateSelection(); return; }
